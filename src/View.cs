@@ -1,0 +1,14 @@
+namespace SoDLorradexslist;
+
+/// <summary>
+/// The screens the board can show.
+/// </summary>
+internal enum View
+{
+    Menu,
+    Apartments,
+    Mine,
+    Jobs,
+    Help,
+    Lost
+}
