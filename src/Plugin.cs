@@ -111,3 +111,17 @@ internal static class DesktopWatch
         catch { }
     }
 }
+
+/// <summary>
+/// Before the cruncher's own apps print, a notice paper of ours is taken off the printer, so the
+/// game's document replaces it.
+/// </summary>
+[HarmonyPatch(typeof(ComputerController), nameof(ComputerController.PrintDocument))]
+internal static class GamePrintFree
+{
+    private static void Prefix(ComputerController __instance)
+    {
+        try { Printer.Remove(__instance, "the game prints"); }
+        catch { }
+    }
+}

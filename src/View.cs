@@ -10,5 +10,8 @@ internal enum View
     Mine,
     Jobs,
     Help,
-    Lost
+    Lost,
+    Clubs,
+    News,
+    Editions
 }
