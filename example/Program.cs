@@ -108,22 +108,33 @@ public static class Program
         return true;
     }
 
+    /// <summary>A new flat, or a new price and status for a flat of that name.</summary>
     private static void AddFlat(string[] f)
     {
-        var a = new NewAddress
-        {
-            id = w.City.addressDictionary.Count + 1, name = f[0], building = Building(f[1]), district = new District { name = f[2] },
-            floor = new NewFloor { floor = int.Parse(f[3]) }, price = int.Parse(f[5]),
-        };
-        for (int i = 0; i < int.Parse(f[4]); i++) a.rooms.Add(new NewRoom());
-        a.rooms.Add(new NewRoom { isNullRoom = true });
-        a.residence = new ResidenceController { address = a, preset = w.Apartment };
-        a.entrances.Add(new NewNode.NodeAccess { door = new NewDoor { name = f[0] + " door" } });
-        var photo = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-        photo.SetPixel(0, 0, new Color(a.id / 10f, 0.5f, 0.5f));
-        a.evidenceEntry = new Evidence { photo = photo };
-        w.City.addressDictionary[a.id] = a;
         var p = w.Player;
+        var a = w.City.addressDictionary.Values.FirstOrDefault(x => x.name == f[0]);
+        if (a == null)
+        {
+            a = new NewAddress
+            {
+                id = w.City.addressDictionary.Count + 1, name = f[0], building = Building(f[1]), district = new District { name = f[2] },
+                floor = new NewFloor { floor = int.Parse(f[3]) },
+            };
+            for (int i = 0; i < int.Parse(f[4]); i++) a.rooms.Add(new NewRoom());
+            a.rooms.Add(new NewRoom { isNullRoom = true });
+            a.residence = new ResidenceController { address = a, preset = w.Apartment };
+            a.entrances.Add(new NewNode.NodeAccess { door = new NewDoor { name = f[0] + " door" } });
+            var photo = new Texture2D(4, 4, TextureFormat.RGBA32, false);
+            photo.SetPixel(0, 0, new Color(a.id / 10f, 0.5f, 0.5f));
+            a.evidenceEntry = new Evidence { photo = photo };
+            w.City.addressDictionary[a.id] = a;
+        }
+        a.price = int.Parse(f[5]);
+        w.Gameplay.forSale.Remove(a);
+        a.owners.Remove(p);
+        p.apartmentsOwned.Remove(a);
+        p.keyring.Remove(a.entrances[0].door);
+        if (p.home == a) p.home = null;
         switch (f[6])
         {
             case "sale": w.Gameplay.forSale.Add(a); break;

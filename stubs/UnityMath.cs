@@ -63,11 +63,22 @@ namespace UnityEngine
         {
             get
             {
+                // From the rotation matrix; looking straight up or down, y and z turn about the
+                // same axis, and z is taken as 0.
                 float d = 180f / MathF.PI;
-                float sx = Math.Clamp(2f * (w * x - y * z), -1f, 1f);
-                float ex = MathF.Asin(sx) * d;
-                float ey = MathF.Atan2(2f * (w * y + x * z), 1f - 2f * (x * x + y * y)) * d;
-                float ez = MathF.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z)) * d;
+                float m12 = 2f * (y * z - w * x);
+                float ex = MathF.Asin(Math.Clamp(-m12, -1f, 1f)) * d, ey, ez;
+                if (MathF.Abs(m12) < 0.9995f)
+                {
+                    ey = MathF.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y)) * d;
+                    ez = MathF.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z)) * d;
+                }
+                else
+                {
+                    ex = m12 < 0f ? 90f : -90f;
+                    ey = MathF.Atan2(-2f * (x * z - w * y), 1f - 2f * (y * y + z * z)) * d;
+                    ez = 0f;
+                }
                 return new Vector3(Wrap(ex), Wrap(ey), Wrap(ez));
             }
         }
@@ -76,7 +87,7 @@ namespace UnityEngine
         {
             a %= 360f;
             if (a < 0f) a += 360f;
-            return a >= 359.9995f ? 0f : a;
+            return a >= 359.9995f || a == 0f ? 0f : a;
         }
 
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
