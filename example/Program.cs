@@ -32,7 +32,7 @@ public static class Program
         {
             var line = raw.Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
-            Console.WriteLine("> " + line);
+            Console.WriteLine(">> " + line);
             var cut = line.IndexOf(' ');
             var word = cut < 0 ? line : line.Substring(0, cut);
             var rest = cut < 0 ? "" : line.Substring(cut + 1).Trim();
