@@ -30,7 +30,6 @@ namespace BepInEx
     public sealed class PluginInfo
     {
         public BepInPlugin Metadata { get; init; }
-        public object Instance { get; init; }
     }
 }
 
@@ -245,7 +244,7 @@ namespace BepInEx.Unity.IL2CPP
             var plugin = (BasePlugin)Activator.CreateInstance(type);
             plugin.Log = new ManualLogSource(meta.Name);
             plugin.Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
-            Plugins[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin };
+            Plugins[meta.GUID] = new PluginInfo { Metadata = meta };
             plugin.Load();
             return plugin;
         }

@@ -133,10 +133,11 @@ public class ComputerOSMultiSelect : MonoBehaviour
     public Il2CppList.List<ComputerOSMultiSelectElement> options = new();
     public ComputerOSMultiSelectElement selected;
 
-    /// <summary>Takes new lines and draws them.</summary>
+    /// <summary>Takes new lines, with nothing selected, and draws them.</summary>
     public void UpdateElements(Il2CppList.List<OSMultiOption> newOptions)
     {
         allOptions = newOptions;
+        selected = null;
         SpawnList();
     }
 

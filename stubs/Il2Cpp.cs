@@ -68,6 +68,5 @@ namespace Il2CppSystem
     public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
         public Object() : base(System.IntPtr.Zero) { }
-        public Object(System.IntPtr pointer) : base(pointer) { }
     }
 }

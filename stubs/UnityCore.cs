@@ -146,11 +146,7 @@ namespace UnityEngine
         }
     }
 
-    public class ScriptableObject : Object
-    {
-        public ScriptableObject() { }
-        public ScriptableObject(IntPtr pointer) : base(pointer) { }
-    }
+    public class ScriptableObject : Object { }
 
     public static class Resources
     {
@@ -363,7 +359,7 @@ namespace UnityEngine
             set => localRotation = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
     }
 
@@ -414,24 +410,21 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public FilterMode filterMode;
     }
 
     public sealed class Texture2D : Texture
     {
+        private readonly int width;
         private readonly Color[] pixels;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
-            this.height = height;
             pixels = new Color[width * height];
         }
 
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
 
         /// <summary>Uploads the pixels to the graphics card; there is none here.</summary>
         public void Apply() { }
@@ -440,10 +433,8 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture };
     }
 
     /// <summary>The host's frame: it moves time on and sends the MonoBehaviour messages.</summary>

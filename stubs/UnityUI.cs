@@ -37,9 +37,6 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public Color color = Color.white;
-
-        public Graphic() { }
-        public Graphic(IntPtr pointer) : base(pointer) { }
     }
 
     public class Image : Graphic
@@ -72,7 +69,7 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Center, Left }
+    public enum TextAlignmentOptions { Center, TopLeft }
 
     public class TextMeshProUGUI : UnityEngine.UI.Graphic
     {

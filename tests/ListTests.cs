@@ -96,7 +96,7 @@ public class ListTests
         var output = host.Run(Host.City + "flat Hall 2 | Union Hall | Docks | 1 | 1 | 0 | none\n" +
             "group CultOfTheMoon | Cult | friday,monday | 19.75 | Hall 2\ngroup SunCircle | Cult | thursday | 10 | Hall 2\n" +
             "group ChessClub | Social | thursday | 9 | Hall 2\ngroup RedGumsCircle | Cult | thursday | 9 | Hall 2\n" + Host.Open +
-            "next\npick CLUBS\npick Cult\nscreen\n");
+            "next\nwait 0.3\npick CLUBS\npick Cult\nscreen\n");
         var screen = Host.Blocks(output, "screen")[0];
         Assert.Equal(new[] { "  Sun Circle  Thu 10:00", "> Cult Of The Moon  Fri, Mon 19:45" }, Host.Lines(screen).Skip(2));
         Assert.Contains("details: CLUB: Cult Of The Moon\n         Meets Friday and Monday at 19:45, at Hall 2 (Union Hall).", screen);
@@ -109,7 +109,7 @@ public class ListTests
         var words = string.Join(" ", Enumerable.Range(1, 90).Select(i => "word" + i));
         host.Run(Host.City + $"article Bridge opens\\n{words}\nad Lost cat, answers to Tom. Call 555-0101.\npaper\n");
         var output = host.Run(Host.City + "time 100\narticle Tram strike\\nNo trams today.\npaper\n" + Host.Open +
-            "next\npick THE HERALD\nscreen\npick Thursday\nscreen\npick Bridge opens  (2/2)\nscreen\npick < BACK\nscreen\n");
+            "next\nwait 0.3\npick THE HERALD\nscreen\npick Thursday\nscreen\npick Bridge opens  (2/2)\nscreen\npick < BACK\nscreen\n");
         Assert.Contains("[KL-NEWS] 1 earlier editions of the The Lorrington Herald read back", output);
         var s = Host.Blocks(output, "screen");
         Assert.Equal(new[] { "  < BACK", "  Friday 5 January 2024 04:00", "  Thursday 4 January 2024 08:30" }, Host.Lines(s[0]));
