@@ -44,6 +44,8 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object other) => ReferenceEquals(this, other) || other is null && destroyed;
+        public override int GetHashCode() => instanceId;
 
         internal static IEnumerable<Object> Live => live.Where(o => !o.destroyed).ToList();
 
@@ -208,7 +210,7 @@ namespace UnityEngine
                 rt.parentTransform = old.parentTransform;
                 if (old.parentTransform is not null) old.parentTransform.children[old.parentTransform.children.IndexOf(old)] = rt;
                 foreach (var child in old.children) { child.parentTransform = rt; rt.children.Add(child); }
-                old.destroyed = true;
+                old.ObjectGone();
                 return rt;
             }
             var c = (Component)New(type);
