@@ -47,7 +47,8 @@ namespace UnityEngine
         public override bool Equals(object other) => ReferenceEquals(this, other) || other is null && destroyed;
         public override int GetHashCode() => instanceId;
 
-        internal static IEnumerable<Object> Live => live.Where(o => !o.destroyed).ToList();
+        /// <summary>A copy of the objects not destroyed: DestroyNow takes each out as it goes.</summary>
+        internal static IEnumerable<Object> Live => live.ToList();
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
@@ -68,7 +69,7 @@ namespace UnityEngine
             var source = original as GameObject ?? ((Component)(Object)original).gameObject;
             var map = new Dictionary<Object, Object>();
             var copy = CloneTree(source, map);
-            foreach (var pair in map.Where(p => p.Key is Component).ToList()) CopyFields(pair.Key, pair.Value, map);
+            foreach (var pair in map.Where(p => p.Key is Component)) CopyFields(pair.Key, pair.Value, map);
             copy.name = source.name + "(Clone)";
             if (parent != null) copy.transform.SetParent(parent, false);
             return (T)map[original];
