@@ -285,12 +285,16 @@ public static class Program
                 var doc = w.Computer.PrintDocument(w.Profile);
                 Console.WriteLine(doc == null ? "the printer is busy: nothing printed" : "the game printed " + doc.preset.name);
                 break;
-            case "take":
+            case "take": case "turn":
                 var paper = w.Computer.printedDocument;
                 if (paper == null || paper.inInventory != null || paper.rem) { Console.WriteLine("?? nothing on the printer"); break; }
+                // The game's physics can tip a sheet lying on the printer; turn does that by hand.
+                if (word == "turn") { paper.controller.transform.rotation *= Quaternion.Euler(Offset(f)); break; }
                 paper.inInventory = w.Player;
                 paper.controller?.gameObject.SetActive(false);
                 break;
+            // The game's own movement can push the player even while they sit at the computer.
+            case "push": w.Player.transform.position += Offset(f); break;
             case "leave":
                 w.Player.computerInteractable = null;
                 w.Player.transform.position = w.Seat + new Vector3(-1.5f, 0f, 0f);
@@ -300,6 +304,8 @@ public static class Program
         }
         return true;
     }
+
+    private static Vector3 Offset(string[] f) => new(float.Parse(f[0], Inv), float.Parse(f[1], Inv), float.Parse(f[2], Inv));
 
     /// <summary>Changes one line of the plugin's config file, as a text editor would.</summary>
     private static void EditSetting(string section, string key, string value)

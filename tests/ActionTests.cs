@@ -74,16 +74,18 @@ public class ActionTests
     }
 
     [Fact]
-    public void ShowOnMapPinsEachPlaceOnceAtAFreeSpotAndRoutesAfterLeaving()
+    public void ShowOnMapPinsEachPlaceOnceAtAFreeSpotHoldsThePlayerAndRoutesAfterLeaving()
     {
         using var host = new Host();
         var output = host.Run(Host.City + "case Flat hunt\n" + Host.Open +
-            "pick APARTMENTS\npick Flat 1A\npress Show on map\npick Flat 3B\npress Show on map\npress Show on map\nscreen\npick < BACK\n" +
-            "pick MY APART\npick Flat 7\npress Show on map\ngame\nleave\nwait 1\ngame\n");
+            "pick APARTMENTS\npick Flat 1A\npress Show on map\npick Flat 3B\npress Show on map\npress Show on map\nscreen\n" +
+            "wait 1.5\npush 0 | 0 | 0.5\npick < BACK\npick MY APART\npick Flat 7\npress Show on map\npush 0.5 | 0 | 0\ngame\n" +
+            "leave\npush 0 | 0 | 0.5\nwait 1\ngame\n");
         Assert.Contains("Route set on your map. It is already pinned on Flat hunt.", Host.Blocks(output, "screen")[0]);
         var g = Host.Blocks(output, "game");
-        Assert.Contains("route: none\nplayer: (4.00, 0.00, 3.00) at the computer", g[0]);
-        Assert.Contains("route: Flat 7\n", g[1]);
+        Assert.Contains("route: none\nplayer: (4.00, 0.00, 3.50) at the computer", g[0]);
+        Assert.Contains("[KL] player moved 0.50, putting back", output);
+        Assert.Contains("route: Flat 7\nplayer: (2.50, 0.00, 3.50)\n", g[1]);
         var pins = Regex.Matches(g[1], @"pin (Flat \w+) at \(([-\d.]+), ([-\d.]+)\)")
             .Select(m => (m.Groups[1].Value, x: float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), y: float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture))).ToList();
         Assert.Equal(new[] { "Flat 1A", "Flat 3B", "Flat 7" }, pins.Select(p => p.Item1));
@@ -93,15 +95,16 @@ public class ActionTests
     }
 
     [Fact]
-    public void PrintsComeOutAtThePrinterTurnedAndTippedAndANewOneReplacesTheOld()
+    public void PrintsComeOutAtThePrinterTurnedAndTippedStayAsPrintedAndANewOneReplacesTheOld()
     {
         using var host = new Host();
-        var output = host.Run(Host.City + Job + Host.Open + "pick APARTMENTS\npick Flat 1A\npress Print\nscreen\ngame\nwait 2.5\nscreen\n" +
+        var output = host.Run(Host.City + Job + Host.Open + "pick APARTMENTS\npick Flat 1A\npress Print\nturn 0 | 0 | 30\nscreen\ngame\nwait 2.5\nscreen\n" +
             "pick < BACK\npick JOBS\npick Stolen\npress Print\ngame\n");
         var s = Host.Blocks(output, "screen");
         var g = Host.Blocks(output, "game");
         Assert.Contains("[Show on map] [Printed]\n", s[0]);
         Assert.Contains("[Show on map] [Print]\n", s[1]);
+        Assert.Contains("[KL] print turned to (90.00, 60.00, 0.00), putting it flat at (90.00, 90.00, 0.00)", output);
         Assert.Contains("printer: SaleNote at (5.00, 0.80, 2.50), angles (90.00, 90.00, 0.00)\n", g[0]);
         Assert.Contains("[KL] removed our printout from the printer (a new print)", output);
         Assert.Contains("printer: JobNotice at (5.00, 0.80, 2.50), angles (270.00, 90.00, 0.00)\n", g[1]);
@@ -126,11 +129,11 @@ public class ActionTests
     }
 
     [Fact]
-    public void TheGamesOwnPrintTakesOurPrintoutOffFirst()
+    public void TheGamesOwnPrintTakesOurPrintoutOffFirstAndIsLeftAsTurned()
     {
         using var host = new Host();
-        var output = host.Run(Host.City + Host.Open + "pick APARTMENTS\npick Flat 1A\npress Print\ngameprint\ngame\n");
+        var output = host.Run(Host.City + Host.Open + "pick APARTMENTS\npick Flat 1A\npress Print\ngameprint\nturn 0 | 0 | 30\ngame\n");
         Assert.Contains("[KL] removed our printout from the printer (the game prints)\nthe game printed CitizenProfile", output);
-        Assert.Contains("printer: CitizenProfile at", Host.Blocks(output, "game")[0]);
+        Assert.Contains("printer: CitizenProfile at (5.00, 0.80, 2.50), angles (0.00, 90.00, 30.00)\n", Host.Blocks(output, "game")[0]);
     }
 }

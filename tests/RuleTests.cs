@@ -1,12 +1,11 @@
-using BepInEx.Logging;
 using HarmonyLib;
 using SoDLorradexslist;
 using UnityEngine;
 
 namespace Tests;
 
-/// <summary>Rules called directly in the plugin's code: the colour floor, the flat printout and the
-/// player's flats kept out of our lists.</summary>
+/// <summary>Rules called directly in the plugin's code: the colour floor and the player's flats
+/// kept out of our lists.</summary>
 public class RuleTests
 {
     private static float Lum(Color c) => 0.2126f * c.r + 0.7152f * c.g + 0.0722f * c.b;
@@ -25,23 +24,6 @@ public class RuleTests
                 Color.RGBToHSV(m, out _, out var s, out _);
                 Assert.True(s > 0.05f, $"{theme} lost the hue of {c.r},{c.g},{c.b}");
             }
-    }
-
-    [Fact]
-    public void KeepFlatPutsATurnedPrintoutBackAsPrinted()
-    {
-        Plugin.L = new ManualLogSource("Lorradexslist");
-        var doc = new Interactable { controller = new GameObject("SaleNote").AddComponent<InteractableController>() };
-        Printer.last = doc;
-        Printer.lastRot = Quaternion.Euler(90f, 90f, 0f);
-        doc.controller.transform.rotation = Quaternion.Euler(20f, 90f, 0f);
-        try
-        {
-            Printer.KeepFlat();
-            Assert.True(Quaternion.Angle(doc.controller.transform.rotation, Printer.lastRot) < 0.1f);
-            Assert.Equal(90f, doc.wEuler.x, 2);
-        }
-        finally { Printer.last = null; }
     }
 
     private static class Probe
