@@ -148,13 +148,12 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>Reads the file again and sets every entry whose value there has changed.</summary>
+        /// <summary>Reads the file again and sets every entry from it; an entry's setter skips unchanged values.</summary>
         public void Reload()
         {
             stored = ReadFile();
             foreach (var e in entries)
-                if (stored.TryGetValue((e.Definition.Section, e.Definition.Key), out var text) && text.Trim() != e.GetSerializedValue())
-                    e.SetSerializedValue(text);
+                if (stored.TryGetValue((e.Definition.Section, e.Definition.Key), out var text)) e.SetSerializedValue(text);
         }
 
         public void Save()
