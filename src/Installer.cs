@@ -17,6 +17,7 @@ public class Installer : MonoBehaviour
 {
     static readonly HashSet<int> fitted = new();
     static readonly Dictionary<int, (Vector2 size, Vector2 spacing)> baseCell = new();
+    static readonly Dictionary<int, Vector3> basePos = new();
     float next;
     bool done;
     internal static CruncherAppPreset Preset;
@@ -104,17 +105,21 @@ public class Installer : MonoBehaviour
             }
             else
             {
-                // Manual positioning; keep the icons' column centres and rescale the gaps.
+                // Manual positioning; keep the icons' column centres and rescale the gaps. As with
+                // the grid, each icon's first position seen is kept, so refits scale from it
+                // instead of compounding.
+                foreach (var icon in icons)
+                    if (icon != null) basePos.TryAdd(icon.GetInstanceID(), icon.transform.localPosition);
                 float top = float.MinValue, mean = 0; int n = 0;
                 foreach (var icon in icons)
-                    if (icon != null) { var p = icon.transform.localPosition; top = Mathf.Max(top, p.y); mean += p.x; n++; }
+                    if (icon != null) { var p = basePos[icon.GetInstanceID()]; top = Mathf.Max(top, p.y); mean += p.x; n++; }
                 // At least 1, so the mean never divides by zero.
                 mean /= Mathf.Max(1, n);
                 foreach (var icon in icons)
                 {
                     if (icon == null) continue;
                     var t = icon.transform;
-                    var p = t.localPosition;
+                    var p = basePos[icon.GetInstanceID()];
                     // Scales about the top row and mean column: with top 100 and fit 0.5, an icon
                     // at y 20 moves to 60.
                     t.localPosition = new Vector3(mean + (p.x - mean) * fit, top + (p.y - top) * fit, p.z);

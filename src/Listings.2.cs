@@ -290,7 +290,7 @@ namespace SoDLorradexslist
                     // Only the first letter of the first name is given; an empty name gives no
                     // phrase.
                     case Evidence.DataKey.firstName: s = string.IsNullOrEmpty(purp.firstName) ? null : "first name starts with " + purp.firstName[0]; break;
-                    case Evidence.DataKey.fullName: s = purp.firstName; break;
+                    case Evidence.DataKey.fullName: s = purp.GetCitizenName(); break;
                     case Evidence.DataKey.name: s = purp.GetCitizenName(); break;
                     case Evidence.DataKey.homeLocation: var hb = purp.home?.building?.name; s = hb != null ? "lives in " + hb : null; break;
                     case Evidence.DataKey.employer: var wc = purp.job?.employer?.name; s = wc != null ? "works at " + wc : null; break;

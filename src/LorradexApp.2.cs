@@ -260,6 +260,8 @@ namespace SoDLorradexslist
             int pageNow = list.page;
             list.UpdateElements(Copy(lastOpts));
             list.page = pageNow;
+            // As in Show, the line the list selects by itself is not taken as the player's pick.
+            shown = list.selected?.option?.text ?? "";
             LogLayout(lastOpts.Count);
         }
 

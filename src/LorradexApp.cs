@@ -223,6 +223,8 @@ namespace SoDLorradexslist
             int page = list.page;
             list.UpdateElements(Copy(lastOpts));
             list.page = page;
+            // As in Show, the line the list selects by itself is not taken as the player's pick.
+            shown = list.selected?.option?.text ?? "";
             LogLayout(lastOpts.Count);
         }
 
@@ -796,6 +798,9 @@ namespace SoDLorradexslist
                     for (int i = 0; i < lastOpts.Count; i++)
                         if (lastOpts[i].text == sel) { selIdx = i; break; }
                 string msg = current.Act();
+                // The action's own change to a job is taken as already seen, so the jobs poll
+                // does not draw the list again over the action's message.
+                jobStamp = JobStamp();
                 Plugin.L.LogInfo($"[KL] action {current.ActLabel}: {msg}");
                 var v = view;
                 Show(v);

@@ -54,7 +54,7 @@ public class ActionTests
     {
         using var host = new Host();
         var output = host.Run("setting Jobs | Mode | Convenient\nwait 3\n" + Host.City + Job + Host.Open +
-            "pick JOBS\npick Stolen\npress Accept\nscreen\npick Theft\njob SideJobTheft | 150 | accepted | Flat 7 | - | - |\npress Accept\nscreen\ngame\n");
+            "pick JOBS\npick Stolen\npress Accept\nwait 1.5\nscreen\npick Theft\njob SideJobTheft | 150 | accepted | Flat 7 | - | - |\npress Accept\nscreen\ngame\n");
         var s = Host.Blocks(output, "screen");
         Assert.Contains("> Stolen Item  £500  [taken]", s[0]);
         Assert.Contains("details: ACCEPTED: Stolen Item. It is on your case board.", s[0]);

@@ -41,9 +41,13 @@ public class ListTests
     public void JobsAreRankedAndTheSettingsShowNotPostedEndedAndFailedOnes()
     {
         using var host = new Host();
-        var script = Host.City + Jobs + Host.Open + "pick JOBS\npick SORT\nscreen\nnext\nscreen\nprev\npick < BACK\n" +
+        var script = Host.City + Jobs + Host.Open + "pick JOBS\npick SORT\nscreen\nnext\npick Revenge\nwait 0.3\nscreen\nprev\npick < BACK\n" +
             "setting Jobs | ShowNotPostedYet | true\nsetting Jobs | ShowEndedAndFailed | true\nwait 3\npick JOBS\nnext\nscreen\n";
-        var s = Host.Blocks(host.Run(script), "screen");
+        var output = host.Run(script);
+        var s = Host.Blocks(output, "screen");
+        // The short last page is drawn again after the pick, and that draw is no pick of the player's.
+        Assert.Contains("[KL] only 1 of 5 lines fit at first, drawing again", output);
+        Assert.DoesNotContain("[KL] selected \"\"", output);
         Assert.Equal(new[] { "  Stolen Item  £500 + disk (have it)  [open]", "  Theft  £150  [open]" }, Host.Lines(s[0]).Skip(2));
         Assert.Equal(new[] { "  Revenge  £300  [taken]" }, Host.Lines(s[1]));
         Assert.Equal(new[] { "  Revenge  £300  [taken]", "  Missing Person  £800  [not posted yet]", "  Courier  £100  [ended]", "  Sabotage  £200  [failed]" },

@@ -4,8 +4,8 @@ using UnityEngine;
 
 namespace Tests;
 
-/// <summary>Rules called directly in the plugin's code: the colour floor and the player's flats
-/// kept out of our lists.</summary>
+/// <summary>Rules called directly in the plugin's code: the colour floor, the player's flats
+/// kept out of our lists and the fitting of a desktop with no grid.</summary>
 public class RuleTests
 {
     private static float Lum(Color c) => 0.2126f * c.r + 0.7152f * c.g + 0.0722f * c.b;
@@ -69,5 +69,31 @@ public class RuleTests
             Assert.Equal(2, Probe.Owned);
         }
         finally { harmony.UnpatchAll("tests.owncruncherfix"); }
+    }
+
+    [Fact]
+    public void ADesktopWithNoGridIsFittedAgainFromItsFirstPositionsWhenItsIconCountChanges()
+    {
+        Plugin.L ??= new BepInEx.Logging.ManualLogSource("Tests");
+        Plugin.FitIcons ??= new BepInEx.Configuration.ConfigFile(Path.Combine(Path.GetTempPath(), "unsaved.cfg")) { SaveOnConfigSet = false }
+            .Bind("Desktop", "FitIcons", true, "");
+        var desktop = new GameObject("Desktop").AddComponent<DesktopApp>();
+        var parent = new GameObject("Icons").transform;
+        DesktopIconController Icon(int i)
+        {
+            var icon = new GameObject("Icon").AddComponent<DesktopIconController>();
+            icon.transform.SetParent(parent);
+            icon.transform.localPosition = new Vector3(i % 4 * 100f, i / 4 * -100f, 0f);
+            desktop.spawnedIcons.Add(icon);
+            return icon;
+        }
+        var third = Enumerable.Range(0, 9).Select(Icon).ToList()[8];
+        DesktopWatch.Desktops.Add(desktop);
+        var fit = AccessTools.Method(typeof(Installer), "FitDesktops");
+        fit.Invoke(null, null);
+        Icon(9);
+        fit.Invoke(null, null);
+        // Three rows scale by 2.15 / 3, so the third row, 200 below the top, ends 143.33 below it.
+        Assert.Equal(-143.33f, third.transform.localPosition.y, 0.01f);
     }
 }
