@@ -3,14 +3,13 @@ using BepInEx.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInExLogger = BepInEx.Logging.ManualLogSource;
 
 namespace SoDLorradexslist;
 
 internal static class ConfigWatch
 {
     private static ConfigFile file;
-    private static BepInExLogger log;
+    private static ManualLogSource log;
     private static DateTime seen;
     private static DateTime pending;
     private static float next;

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using BepInExLogger = BepInEx.Logging.ManualLogSource;
 using UnityEngine;
 
 namespace SoDLorradexslist;

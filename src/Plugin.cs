@@ -5,7 +5,6 @@ using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime;
-using BepInExLogger = BepInEx.Logging.ManualLogSource;
 using System.Collections.Generic;
 
 namespace SoDLorradexslist;
@@ -14,7 +13,7 @@ namespace SoDLorradexslist;
 public sealed class Plugin : BasePlugin
 {
     public const string VER = "1.3.7";
-    internal static BepInExLogger L;
+    internal static ManualLogSource L;
     internal static ConfigEntry<float> SellShare;
     internal static ConfigEntry<JobMode> Jobs;
     internal static ConfigEntry<bool> ShowNotPosted, ShowEnded;
