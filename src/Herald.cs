@@ -125,8 +125,8 @@ internal static class Herald
         if (string.IsNullOrEmpty(id)) return true;
         try
         {
-            var context_ = paper.GetContextObject(context, seed);
-            var text = (Strings.GetTextForComponent(id, context_, null, null, "\n") ?? "").Trim();
+            var contextObject = paper.GetContextObject(context, seed);
+            var text = (Strings.GetTextForComponent(id, contextObject, null, null, "\n") ?? "").Trim();
             if (text.Length == 0) return true;
             if (ad) { all.Add(new Listing { Line = AdMark + Short(text, RowChars - AdMark.Length), Details = text }); return true; }
             var cut = text.IndexOf('\n');

@@ -17,7 +17,7 @@ public sealed class Plugin : BasePlugin
     internal static ConfigEntry<float> SellShare;
     internal static ConfigEntry<JobMode> Jobs;
     internal static ConfigEntry<bool> ShowNotPosted, ShowEnded;
-    internal static ConfigEntry<float> PrintTilt, SaleTilt, SaleRemove;
+    internal static ConfigEntry<float> PrintTilt, SaleTilt, RemoveAfter;
     internal static ConfigEntry<bool> FitIcons;
     internal static ConfigEntry<Theme.Colour> Colours;
 
@@ -41,7 +41,7 @@ public sealed class Plugin : BasePlugin
             "How far printed job notices are tipped over so they lie flat (try 90 if they lie face down).");
         SaleTilt = Config.Bind("Print", "SaleNoteTiltDegrees", 90f,
             "The same for printed apartment sale notes, which are built the other way round.");
-        SaleRemove = Config.Bind("Print", "RemoveAfterSeconds", 15f,
+        RemoveAfter = Config.Bind("Print", "RemoveAfterSeconds", 15f,
             "Printed job notices and sale notes are notice papers: you read them on the printer (that keeps them in your notes), they cannot be picked up. They are removed from the printer after this many seconds. 0 keeps them until the next print. A print from the cruncher's own apps (a citizen profile, sales records) always replaces them.");
         ShowEnded = Config.Bind("Jobs", "ShowEndedAndFailed", false, "Also list jobs that have ended or failed.");
         ShowNotPosted = Config.Bind("Jobs", "ShowNotPostedYet", false, "Also list jobs the game has not posted yet (spoilers).");

@@ -202,7 +202,7 @@ namespace SoDLorradexslist
                 catch { }
                 last = made;
                 lastC = c;
-                expireAt = (Plugin.SaleRemove.Value > 0f) ? Time.unscaledTime + Plugin.SaleRemove.Value : 0f;
+                expireAt = (Plugin.RemoveAfter.Value > 0f) ? Time.unscaledTime + Plugin.RemoveAfter.Value : 0f;
                 try
                 {
                     string n = made.preset?.name;
