@@ -132,7 +132,8 @@ public class Installer : MonoBehaviour
     static void Install()
     {
         var presets = Resources.FindObjectsOfTypeAll<CruncherAppPreset>();
-        foreach (var p in presets) // debug: what has app content
+        // Logs which presets have app content.
+        foreach (var p in presets)
         {
             string inside = p.appContent != null && p.appContent.Count > 0 && p.appContent[0] != null
                 ? string.Join("/", p.appContent[0].GetComponents<Component>().Select(c => c.GetIl2CppType().Name)) : "none";

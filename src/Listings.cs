@@ -114,8 +114,7 @@ namespace SoDLorradexslist
                     bool hasDisk = !string.IsNullOrEmpty(job.rewardSyncDisk);
                     bool gotDisk = hasDisk && DiskOwned(job.rewardSyncDisk);
 
-                    SideJob jc = job;
-                    NewGameLocation notice = jc.post?.node?.gameLocation;
+                    NewGameLocation notice = job.post?.node?.gameLocation;
 
                     list.Add((rank, new Listing
                     {
@@ -125,17 +124,17 @@ namespace SoDLorradexslist
                         Have = gotDisk,
                         Details = $"JOB: {kind}\nPays {Cur}{job.reward}. Status: {status}.\n" +
                                   (where.Length > 0 ? "Notice at " + where + "." + (open && !Plugin.Convenient ? " Read it there, then call or meet the poster as it says." : "") : "No notice posted yet.") +
-                                  Extra(jc),
+                                  Extra(job),
 
                         ActLabel = !open ? "" :
                                    Plugin.Convenient ? "Accept" :
                                    notice != null    ? "Pin" : "",
                         Act = !open ? (Func<string>)null :
-                                   Plugin.Convenient ? () => Accept(jc, kind) :
+                                   Plugin.Convenient ? () => Accept(job, kind) :
                                    notice != null    ? () => PinNotice(notice, kind) : null,
-                        Print = open && jc.post?.preset != null
-                                    ? c => Printer.Copy(c, jc.post, "Copy of the " + kind + " notice") : null,
-                        Map = jc.post?.node?.gameLocation
+                        Print = open && job.post?.preset != null
+                                    ? c => Printer.Copy(c, job.post, "Copy of the " + kind + " notice") : null,
+                        Map = job.post?.node?.gameLocation
                     }));
                 }
             }
@@ -171,10 +170,9 @@ namespace SoDLorradexslist
                 // Clamped to 0..1 so a bad setting can never pay more than the price or a negative
                 // amount. Example: share 0.6 on a 1000 flat pays 600.
                 float share = Mathf.Clamp(Plugin.SellShare.Value, 0f, 1f);
-                foreach (NewAddress h in p.apartmentsOwned)
+                foreach (NewAddress addr in p.apartmentsOwned)
                 {
-                    if (h == null) continue;
-                    NewAddress addr = h;
+                    if (addr == null) continue;
                     // The home gets no Sell and no Set as home. Print is reused as the Set as home
                     // button, and PrintRedraws makes the list rebuild afterwards.
                     bool isHome = p.home != null && p.home.Pointer == addr.Pointer;
@@ -429,7 +427,7 @@ namespace SoDLorradexslist
                         total++;
                         if (s.employee != null) filled++;
                     }
-                    string shorthand = $"\nShort-staffed: {filled} of {total} positions filled, so fewer eyes on the place.";
+                    string shortStaffed = $"\nShort-staffed: {filled} of {total} positions filled, so fewer eyes on the place.";
 
                     foreach (Occupation s in c.companyRoster)
                     {
@@ -453,7 +451,7 @@ namespace SoDLorradexslist
                             Price = Mathf.RoundToInt(s.salary),
                             Details = "HELP WANTED: " + job + "\n" +
                                       c.name + (at != null ? ", " + at.name : "") + "\n" +
-                                      "Hours " + hours + ". Pays " + pay + "." + shorthand,
+                                      "Hours " + hours + ". Pays " + pay + "." + shortStaffed,
                             Map = at
                         });
                     }

@@ -432,7 +432,7 @@ namespace SoDLorradexslist
                 // A sort left over from another view falls back to this view's first allowed sort.
                 if (Array.IndexOf(Allowed(v), sort) < 0) sort = Allowed(v)[0];
                 if (v != View.News && v != View.Editions) all.Add(new ComputerOSMultiSelect.OSMultiOption { text = SortLine() });
-                var src = v switch
+                var rows = v switch
                 {
                     View.Apartments => Listings.Apartments(),
                     View.Mine => Listings.Mine(),
@@ -443,7 +443,6 @@ namespace SoDLorradexslist
                     View.Editions => Herald.EditionLines(),
                     _ => Listings.Lost(),
                 };
-                var rows = src;
                 if (query.Length > 0)
                     rows = rows.Where(l => (l.Line + " " + l.Details).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
                 // Newest keeps the order the source returned.
@@ -555,11 +554,11 @@ namespace SoDLorradexslist
                     if (lastOpts != null)
                         for (int i = 0; i < lastOpts.Count; i++)
                             if (lastOpts[i].text == sel) { selIdx = i; break; }
-                    string still = current.Print(controller);
-                    Plugin.L.LogInfo($"[KL] {current.PrintLabel}: {still}");
+                    string result = current.Print(controller);
+                    Plugin.L.LogInfo($"[KL] {current.PrintLabel}: {result}");
                     Show(view);
                     KeepPlace(page, selIdx);
-                    if (details != null) details.text = still;
+                    if (details != null) details.text = result;
                     return;
                 }
                 string msg = current.Print(controller);
@@ -764,9 +763,9 @@ namespace SoDLorradexslist
                 {
                     // A positive TextSize sets the listing's own largest size as a share of the
                     // header's size. Otherwise the panel's usual 0.8 to 0.3 range is used.
-                    bool set = l.TextSize > 0;
-                    details.fontSizeMax = header.fontSize * (set ? l.TextSize : 0.8f);
-                    details.fontSizeMin = header.fontSize * (set ? 0.5f : 0.3f);
+                    bool ownSize = l.TextSize > 0;
+                    details.fontSizeMax = header.fontSize * (ownSize ? l.TextSize : 0.8f);
+                    details.fontSizeMin = header.fontSize * (ownSize ? 0.5f : 0.3f);
                 }
                 details.text = l.Details;
             }
@@ -802,8 +801,7 @@ namespace SoDLorradexslist
                 // does not draw the list again over the action's message.
                 jobStamp = JobStamp();
                 Plugin.L.LogInfo($"[KL] action {current.ActLabel}: {msg}");
-                var v = view;
-                Show(v);
+                Show(view);
                 KeepPlace(page, selIdx);
                 if (details != null) details.text = msg;
             }

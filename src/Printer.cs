@@ -69,14 +69,12 @@ namespace SoDLorradexslist
             catch { }
         }
 
-        /// <summary>The sale print has to go after a while, so the printer frees up again.</summary>
+        /// <summary>Our printout has to go after a while, so the printer frees up again.</summary>
         internal static void Expire()
         {
             if (expireAt <= 0f || Time.unscaledTime < expireAt) return;
             expireAt = 0f;
             if (Remove(lastC, "time is up", false)) return;
-            ManualLogSource removedLog = Plugin.L;
-            string msg = "[KL] removed our printout (time is up)";
             Interactable doc = last;
             last = null;
             lastC = null;
@@ -85,7 +83,7 @@ namespace SoDLorradexslist
                 if (doc != null && !Taken(doc))
                 {
                     doc.SafeDelete(false);
-                    removedLog.LogInfo(msg);
+                    Plugin.L.LogInfo("[KL] removed our printout (time is up)");
                 }
             }
             catch { }
@@ -222,10 +220,8 @@ namespace SoDLorradexslist
             Interactable.PassedVarType type, float value, string what)
         {
             if (preset == null) return "Nothing to print for this ad.";
-            {
-                string busy = Busy(c);
-                if (busy != null) return busy;
-            }
+            string busy = Busy(c);
+            if (busy != null) return busy;
             Place(c, Plugin.SaleTilt.Value, out var pos, out var euler);
             var passed = new Il2CppSystem.Collections.Generic.List<Interactable.Passed>();
             passed.Add(new Interactable.Passed(type, value, null));
@@ -238,10 +234,8 @@ namespace SoDLorradexslist
         /// with the same preset, people, passed values, object reference and text.</summary>
         internal static string Copy(ComputerController c, Interactable src, string what)
         {
-            {
-                string busy = Busy(c);
-                if (busy != null) return busy;
-            }
+            string busy = Busy(c);
+            if (busy != null) return busy;
             Place(c, Plugin.PrintTilt.Value, out var pos, out var euler);
             var passed = new Il2CppSystem.Collections.Generic.List<Interactable.Passed>();
             if (src.pv != null)
