@@ -765,7 +765,7 @@ namespace SoDLorradexslist
                     // header's size. Otherwise the panel's usual 0.8 to 0.3 range is used.
                     bool ownSize = l.TextSize > 0;
                     details.fontSizeMax = header.fontSize * (ownSize ? l.TextSize : 0.8f);
-                    details.fontSizeMin = header.fontSize * (ownSize ? 0.5f : 0.3f);
+                    details.fontSizeMin = header.fontSize * (ownSize ? Herald.ArticleMinSize : 0.3f);
                 }
                 details.text = l.Details;
             }
